@@ -694,7 +694,11 @@ namespace CaptureOneMemoryReader
                 {
                     ClearPush(key);
                 }
-                Reader.Attach(pid);
+                // Under SyncRoot, like ConnectCaptureOne's attach, so the two never run at once.
+                lock (SyncRoot)
+                {
+                    Reader.Attach(pid);
+                }
                 // Back-off on repeated attaches. The first attach has no delay, the second sleeps
                 // 100 ms, the third 200 ms, until a successful poll cycle resets the counter to 0.
                 _retryTime++;
