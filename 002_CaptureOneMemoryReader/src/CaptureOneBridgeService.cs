@@ -2080,24 +2080,29 @@ namespace CaptureOneMemoryReader
             foreach (var rawKey in keysSnapshot)
             {
                 var router = ResolveRouter(rawKey);
-                if (router != null && Reader.CachedPropertyRegistry.TryGetValue(router.key, out var propertyInfo))
+                // A combined router key such as LensVignettingCenter|LensVignettingShape is decoded
+                // part by part, each part under its own registry name.
+                foreach (var routerKey in router?.key.Split('|') ?? Array.Empty<string>())
                 {
-                    if (snapshot.TryGetNode((uint)propertyInfo.KeyId, out var scalarNode) && scalarNode != null)
+                    if (Reader.CachedPropertyRegistry.TryGetValue(routerKey, out var propertyInfo))
                     {
-                        var computedAddress = scalarNode.Address;
-                        // Node address moves are logged, and the newest address replaces the
-                        // cached one for the fast path.
-                        if (EffectiveNodeAddresses.TryGetValue(router.key, out var oldAddress) && oldAddress != computedAddress)
+                        if (snapshot.TryGetNode((uint)propertyInfo.KeyId, out var scalarNode) && scalarNode != null)
                         {
-                            WriteLog("Address change for " + rawKey + " (" + router.key + "): " + FormatHex(oldAddress) + " -> " + FormatHex(computedAddress), 1);
-                        }
-                        EffectiveNodeAddresses[router.key] = computedAddress;
+                            var computedAddress = scalarNode.Address;
+                            // Node address moves are logged, and the newest address replaces the
+                            // cached one for the fast path.
+                            if (EffectiveNodeAddresses.TryGetValue(routerKey, out var oldAddress) && oldAddress != computedAddress)
+                            {
+                                WriteLog("Address change for " + rawKey + " (" + routerKey + "): " + FormatHex(oldAddress) + " -> " + FormatHex(computedAddress), 1);
+                            }
+                            EffectiveNodeAddresses[routerKey] = computedAddress;
 
-                        var decodedValue = DecodePropertyValue(propertyInfo, scalarNode);
-                        // The value is stored under both the registry name and the raw alias, e.g.
-                        // "HighlightRecovery" and "Highlights".
-                        CachedValues[router.key] = decodedValue.DisplayValue;
-                        CachedValues[rawKey] = decodedValue.DisplayValue;
+                            var decodedValue = DecodePropertyValue(propertyInfo, scalarNode);
+                            // The value is stored under both the registry name and the raw alias, e.g.
+                            // "HighlightRecovery" and "Highlights".
+                            CachedValues[routerKey] = decodedValue.DisplayValue;
+                            CachedValues[rawKey] = decodedValue.DisplayValue;
+                        }
                     }
                 }
             }
@@ -2763,7 +2768,12 @@ namespace CaptureOneMemoryReader
 
         public static void Dispose()
         {
-
+            StopWorker();
+            ImageCoreBridgeClient.Reset();
+            lock (SyncRoot)
+            {
+                Reader.Dispose();
+            }
         }
 
         /// <summary>
