@@ -10,36 +10,21 @@ namespace P1.C1.ImageCoreWrapper;
 
 public static class ImageCore
 {
-    public static bool Initialized { get; private set; }
-
-    public static void StaticInit(int flags) => Initialized = true;
+    public static void StaticInit(int flags)
+    {
+    }
 }
 
 public sealed class ImageCoreImage
 {
-    private ImageCoreImage(string filePath, string proxyPath)
-    {
-        FilePath = filePath;
-        ProxyPath = proxyPath;
-    }
-
-    public string FilePath { get; }
-
-    public string ProxyPath { get; }
-
     public static ImageCoreImage Create(string filePath, string proxyPath)
     {
-        if (!ImageCore.Initialized)
-        {
-            throw new InvalidOperationException("ImageCore.StaticInit was not called.");
-        }
-
         if (!File.Exists(filePath))
         {
             throw new FileNotFoundException("Image file was not found: " + filePath, filePath);
         }
 
-        return new ImageCoreImage(filePath, proxyPath);
+        return new ImageCoreImage();
     }
 
     public void ConvertRedGreenBlueToTemperatureAndTint(double red, double green, double blue, out double temperature, out double tint)
