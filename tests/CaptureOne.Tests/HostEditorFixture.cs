@@ -30,7 +30,7 @@ public sealed class HostEditorFixture : IDisposable
 
         ConnectBeforeInit = CaptureOneBridgeService.ConnectCaptureOne();
         CaptureOneBridgeService.Init();
-        CaptureOneBridgeService.SetLogger(Log.Enqueue);
+        CaptureOneBridgeService.SetLogger(_ => { });
         CaptureOneBridgeService.SetAdjustResultCallBack(Results.Add);
         ConnectBeforePid = CaptureOneBridgeService.ConnectCaptureOne();
         CaptureOneBridgeService.SetCaptureOneProcess(Pid);
@@ -53,8 +53,6 @@ public sealed class HostEditorFixture : IDisposable
     public int ConnectResult { get; }
 
     public BlockingCollection<string> Results { get; } = new();
-
-    public ConcurrentQueue<string> Log { get; } = new();
 
     /// <summary>
     /// Sends one command to the stand-in and checks its answer.
