@@ -1,15 +1,17 @@
 // Stand-in for the host photo editor, which does not run on Linux. It holds, under the type and
 // field names that CaptureOneMemoryReader reads with ClrMD, what the library looks for: presenters
 // pointing at the shown variant, the variant's chain down to its native settings map and its
-// image paths, the colour balance tool view, and the registry of ModelCore properties. The
-// settings themselves lie in native maps (NativeMap.cs): a root map whose key 0 is the base layer,
-// key 1 the background layer and key 2 the local adjustments container. Every edit builds the
-// variant's maps anew. Its first output line is its pid; then it takes one command a line on
+// image paths, the colour balance tool view, and the registry of ModelCore properties. Its
+// arguments are the image files of its collection; like the host, it holds a variant for each of
+// them, with its path, before any is shown, and shows the first one. The variants share one
+// settings chain, whose values lie in native maps (NativeMap.cs): a root map whose key 0 is the
+// base layer, key 1 the background layer and key 2 the local adjustments container. Every edit
+// builds the maps anew. Its first output line is its pid; then it takes one command a line on
 // standard input and answers "ok" (or "error MESSAGE"); end of input quits.
 //   set NAME v[,v,v]                        a base layer value (WhiteBalance takes r,g,b)
 //   local NAME v                            a value in a local adjustment layer
 //   wheel ROLE hue saturation [lightness]   ROLE is Master, Shadow, Midtones or Highlight
-//   open FILE [PROXY]                       show an image (also: the arguments FILE [PROXY])
+//   open FILE                               show one of the images it was started with
 //   close                                   show no image
 using System;
 using System.Collections.Generic;
@@ -89,7 +91,7 @@ namespace HostEditor
 {
     public sealed class Variant : IVariant
     {
-        public VariantWrapper mWrappedVariant = new();
+        public VariantWrapper mWrappedVariant = null!;
         public Image mImage = new();
     }
 
@@ -155,7 +157,8 @@ namespace HostEditor
 
         // Static fields keep the whole graph alive for the life of the process.
         private static readonly Dictionary<string, McSmartLayerProperty> Registry = new();
-        private static readonly Variant ShownVariant = new();
+        private static readonly VariantWrapper SharedSettings = new();
+        private static readonly Dictionary<string, Variant> Collection = new();
         private static readonly PrimaryVariantPropertyChangedPresenter[] Presenters = { new(), new() };
         private static readonly ColorBalanceToolView ColorBalance = new();
         private static readonly Dictionary<string, float[]> BaseValues = Properties.ToDictionary(
@@ -177,9 +180,15 @@ namespace HostEditor
             }
 
             RebuildMaps();
+            foreach (var path in args)
+            {
+                Collection[path] = new Variant { mWrappedVariant = SharedSettings };
+                Collection[path].mImage.mWrappedImage.m_handle.m_filePath = path;
+            }
+
             if (args.Length > 0)
             {
-                Execute(new[] { "open" }.Concat(args).ToArray());
+                Execute(new[] { "open", args[0] });
             }
 
             Console.WriteLine(Environment.ProcessId);
@@ -235,12 +244,15 @@ namespace HostEditor
                     }
 
                     break;
-                case "open" when parts.Length is 2 or 3:
-                    ShownVariant.mImage.mWrappedImage.m_handle.m_filePath = parts[1];
-                    ShownVariant.mImage.mWrappedImage.m_handle.m_proxyPath = parts.Length == 3 ? parts[2] : string.Empty;
+                case "open" when parts.Length == 2:
+                    if (!Collection.TryGetValue(parts[1], out var variant))
+                    {
+                        throw new ArgumentException("not in the collection: " + parts[1]);
+                    }
+
                     foreach (var presenter in Presenters)
                     {
-                        presenter.m_primaryVariant = ShownVariant;
+                        presenter.m_primaryVariant = variant;
                     }
 
                     break;
@@ -300,7 +312,7 @@ namespace HostEditor
             if (rootMap is null)
             {
                 rootMap = new NativeMap(rootEntries);
-                ShownVariant.mWrappedVariant.m_settings.m_modelCoreVariant.m_variantPtrNative = rootMap.Container;
+                SharedSettings.m_settings.m_modelCoreVariant.m_variantPtrNative = rootMap.Container;
             }
             else
             {

@@ -127,6 +127,23 @@ public sealed class BridgeServiceTests : IClassFixture<HostEditorFixture>
     }
 
     [Fact]
+    public void ReopeningAfterEditsPushesTemperatureAndTintAgain()
+    {
+        Watch("Temperature", "Tint");
+        host.Send("set WhiteBalance 0.8,1,1.25");
+        WaitForAll("Temperature=5052", "Tint=0.3");
+        for (var edit = 1; edit <= 10; edit++)
+        {
+            host.Send("set ClarityStructure " + edit);
+        }
+
+        host.Send("close");
+        WaitForAll("Temperature= ", "Tint= ");
+        host.Send("open " + host.OtherImagePath);
+        WaitForAll("Temperature=5052", "Tint=0.3");
+    }
+
+    [Fact]
     public void AdjustPushesTheValueEvenWhenUnchanged()
     {
         Watch("Dehaze");

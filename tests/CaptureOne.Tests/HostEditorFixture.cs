@@ -10,9 +10,9 @@ using Xunit;
 namespace CaptureOne.Tests;
 
 /// <summary>
-/// Starts the host editor stand-in from the install folder with an image shown, and connects the
-/// library's service to it as a controller does: Init, SetLogger, SetAdjustResultCallBack,
-/// SetCaptureOneProcess and ConnectCaptureOne.
+/// Starts the host editor stand-in from the install folder with two images, the first one shown,
+/// and connects the library's service to it as a controller does: Init, SetLogger,
+/// SetAdjustResultCallBack, SetCaptureOneProcess and ConnectCaptureOne.
 /// </summary>
 public sealed class HostEditorFixture : IDisposable
 {
@@ -22,7 +22,7 @@ public sealed class HostEditorFixture : IDisposable
     {
         host = Process.Start(new ProcessStartInfo(Path.Combine(InstallFolder, "HostEditor"))
         {
-            ArgumentList = { ImagePath },
+            ArgumentList = { ImagePath, OtherImagePath },
             RedirectStandardInput = true,
             RedirectStandardOutput = true
         })!;
@@ -43,6 +43,8 @@ public sealed class HostEditorFixture : IDisposable
     public static string InstallFolder { get; } = FindInstallFolder();
 
     public string ImagePath { get; } = Path.GetTempFileName();
+
+    public string OtherImagePath { get; } = Path.GetTempFileName();
 
     public int Pid { get; }
 
@@ -74,6 +76,7 @@ public sealed class HostEditorFixture : IDisposable
 
         host.Dispose();
         File.Delete(ImagePath);
+        File.Delete(OtherImagePath);
     }
 
     private static string FindInstallFolder()
