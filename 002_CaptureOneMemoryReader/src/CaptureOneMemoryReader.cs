@@ -2125,32 +2125,32 @@ namespace CaptureOneMemoryReader
 
         private static bool TryResolveStorageType(string typeName, out PropertyStorageType storageType)
         {
-            // Matching is by ordinal substring, so case must match exactly. Any longer name that
-            // contains one of these stems classifies the same way, e.g. a type ending in
-            // FloatValue counts as Float.
-            if (typeName.AsSpan().Contains("McSmartLayerPropertyRGB32F".AsSpan(), StringComparison.Ordinal))
+            // Matching is by ordinal substring, ignoring case, so the McSmartLayer and MCSmartLayer
+            // spellings classify alike. Any longer name that contains one of these stems
+            // classifies the same way, e.g. a type ending in FloatValue counts as Float.
+            if (typeName.AsSpan().Contains("McSmartLayerPropertyRGB32F".AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
                 storageType = PropertyStorageType.Rgb32F;
                 return true;
             }
 
-            if (typeName.AsSpan().Contains("McSmartLayerPropertyFloat".AsSpan(), StringComparison.Ordinal))
+            if (typeName.AsSpan().Contains("McSmartLayerPropertyFloat".AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
                 storageType = PropertyStorageType.Float;
                 return true;
             }
 
-            if (typeName.AsSpan().Contains("McSmartLayerPropertyInt".AsSpan(), StringComparison.Ordinal)
-                || typeName.AsSpan().Contains("McSmartLayerPropertyClarityMethod".AsSpan(), StringComparison.Ordinal)
-                || typeName.AsSpan().Contains("McSmartLayerPropertyFilmGrainType".AsSpan(), StringComparison.Ordinal)
-                || typeName.AsSpan().Contains("McSmartLayerPropertyVignettingCenter".AsSpan(), StringComparison.Ordinal)
-                || typeName.AsSpan().Contains("McSmartLayerPropertyVignettingShape".AsSpan(), StringComparison.Ordinal))
+            if (typeName.AsSpan().Contains("McSmartLayerPropertyInt".AsSpan(), StringComparison.OrdinalIgnoreCase)
+                || typeName.AsSpan().Contains("McSmartLayerPropertyClarityMethod".AsSpan(), StringComparison.OrdinalIgnoreCase)
+                || typeName.AsSpan().Contains("McSmartLayerPropertyFilmGrainType".AsSpan(), StringComparison.OrdinalIgnoreCase)
+                || typeName.AsSpan().Contains("McSmartLayerPropertyVignettingCenter".AsSpan(), StringComparison.OrdinalIgnoreCase)
+                || typeName.AsSpan().Contains("McSmartLayerPropertyVignettingShape".AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
                 storageType = PropertyStorageType.Int;
                 return true;
             }
 
-            if (typeName.AsSpan().Contains("McSmartLayerPropertyBool".AsSpan(), StringComparison.Ordinal))
+            if (typeName.AsSpan().Contains("McSmartLayerPropertyBool".AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
                 storageType = PropertyStorageType.Bool;
                 return true;

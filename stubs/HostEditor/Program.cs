@@ -74,7 +74,8 @@ namespace P1.ModelCoreWrapper
 {
     /// <summary>
     /// Base of the registry's values. Each property gets its own class, made at start and named
-    /// McSmartLayerProperty{kind}{key id}.
+    /// McSmartLayerProperty{kind}{key id}, or, as the host names its Int properties,
+    /// MCSmartLayerPropertyInt{key id}.
     /// </summary>
     public abstract class McSmartLayerProperty
     {
@@ -174,13 +175,13 @@ namespace HostEditor
                 .DefineDynamicModule("P1.ModelCoreWrapper.Properties");
             foreach (var (name, (kind, keyId)) in Properties)
             {
-                var type = module.DefineType("P1.ModelCoreWrapper.McSmartLayerProperty" + kind + keyId.ToString(CultureInfo.InvariantCulture), TypeAttributes.Public | TypeAttributes.Sealed, typeof(McSmartLayerProperty));
+                var type = module.DefineType((kind == "Int" ? "P1.ModelCoreWrapper.MCSmartLayerProperty" : "P1.ModelCoreWrapper.McSmartLayerProperty") + kind + keyId.ToString(CultureInfo.InvariantCulture), TypeAttributes.Public | TypeAttributes.Sealed, typeof(McSmartLayerProperty));
                 type.DefineDefaultConstructor(MethodAttributes.Public);
                 Registry[name] = (McSmartLayerProperty)Activator.CreateInstance(type.CreateType())!;
             }
 
             RebuildMaps();
-            foreach (var path in args)
+            foreach (var path in args.Prepend(string.Empty))
             {
                 Collection[path] = new Variant { mWrappedVariant = SharedSettings };
                 Collection[path].mImage.mWrappedImage.m_handle.m_filePath = path;
