@@ -1413,14 +1413,16 @@ namespace CaptureOneMemoryReader
                 lastFilePath = data.FilePath ?? string.Empty;
                 WriteLog("new path:" + data.FilePath, 0);
                 // An empty file path means no image is loaded. It pushes a blank for every key in
-                // the last poll's key copy and returns true without touching currentVariantChain.
-                // Because lastFilePath is now empty, the next non-empty path counts as a change.
+                // the last poll's key copy, sets isEmpty and returns true without touching
+                // currentVariantChain. Because lastFilePath is now empty, the next non-empty path
+                // counts as a change.
                 if (data.FilePath == "")
                 {
                     for (var j = 0; j < pollObservedKeysSnapshot.Count; j++)
                     {
                         ClearPush(pollObservedKeysSnapshot[j]);
                     }
+                    isEmpty = true;
                     return true;
                 }
                 // A change is either a new file path or a new native pointer. Example: same

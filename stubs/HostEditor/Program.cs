@@ -3,7 +3,8 @@
 // pointing at the shown variant, the variant's chain down to its native settings map and its
 // image paths, the colour balance tool view, and the registry of ModelCore properties. Its
 // arguments are the image files of its collection; like the host, it holds a variant for each of
-// them, with its path, before any is shown, and shows the first one. The variants share one
+// them, with its path, before any is shown, and shows the first one; one more variant has no image
+// file (an empty path), as the host's variant with no image loaded. The variants share one
 // settings chain, whose values lie in native maps (NativeMap.cs): a root map whose key 0 is the
 // base layer, key 1 the background layer and key 2 the local adjustments container. Every edit
 // builds the maps anew. Its first output line is its pid; then it takes one command a line on
@@ -11,7 +12,8 @@
 //   set NAME v[,v,v]                        a base layer value (WhiteBalance takes r,g,b)
 //   local NAME v                            a value in a local adjustment layer
 //   wheel ROLE hue saturation [lightness]   ROLE is Master, Shadow, Midtones or Highlight
-//   open FILE                               show one of the images it was started with
+//   open [FILE]                             show one of the images it was started with, or,
+//                                           without FILE, the variant with no image file
 //   close                                   show no image
 using System;
 using System.Collections.Generic;
@@ -245,8 +247,8 @@ namespace HostEditor
                     }
 
                     break;
-                case "open" when parts.Length == 2:
-                    if (!Collection.TryGetValue(parts[1], out var variant))
+                case "open" when parts.Length is 1 or 2:
+                    if (!Collection.TryGetValue(parts.Length == 2 ? parts[1] : string.Empty, out var variant))
                     {
                         throw new ArgumentException("not in the collection: " + parts[1]);
                     }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using CaptureOneMemoryReader;
 using Xunit;
 
@@ -122,6 +123,14 @@ public sealed class BridgeServiceTests : IClassFixture<HostEditorFixture>
         WaitForAll("Brightness= ", "Saturation= ");
         Assert.Contains("m_primaryVariant=<null>", CaptureOneUtil.GetVariantsText(host.Pid));
 
+        host.Send("open " + host.ImagePath);
+        WaitForAll("Brightness=5");
+
+        // A shown variant with no image file is no image shown either.
+        host.Send("open");
+        WaitForAll("Brightness= ", "Saturation= ");
+        Thread.Sleep(1000);
+        Assert.DoesNotContain("Brightness=5", host.Results.ToArray());
         host.Send("open " + host.ImagePath);
         WaitForAll("Brightness=5");
     }
