@@ -446,7 +446,10 @@ namespace CaptureOneMemoryReader
                                 continue;
                             }
 
-                           
+                            // A cycle that gets this far counts as a good attach, so the reattach
+                            // back-off starts over.
+                            _retryTime = 0;
+
                             // Without observers or a callback the cycle does nothing. When no
                             // image is shown, every observed key is pushed as blank and the change
                             // history is dropped, so values are reported afresh once an image
@@ -455,18 +458,22 @@ namespace CaptureOneMemoryReader
                             {
                                 if(_isEmpty)
                                 {
-                                    foreach (var key in observedKeys)
+                                    var keysToClear = new List<string>();
+                                    lock (SyncRoot)
+                                    {
+                                        CopyObservedKeysSnapshot(keysToClear);
+                                    }
+                                    foreach (var key in keysToClear)
                                     {
                                         ClearPush(key);
                                     }
-                                    lastObservedValues.Clear();
+                                    lock (SyncRoot)
+                                    {
+                                        lastObservedValues.Clear();
+                                    }
                                 }
                                 continue;
                             }
-                           
-                            // A cycle that gets this far counts as a good attach, so the reattach
-                            // back-off starts over.
-                            _retryTime = 0;
 
                             // Changes are reported before the reconnect check, so values read this
                             // cycle are pushed even if a rebuild is queued.
@@ -676,6 +683,7 @@ namespace CaptureOneMemoryReader
             WriteLog("RunAttachProcess: pid=" + pid.ToString(), 1);
             try
             {
+                var keysToClear = new List<string>();
                 lock (SyncRoot)
                 {
                     ImageCoreBridgeClient.Reset();
@@ -687,10 +695,11 @@ namespace CaptureOneMemoryReader
                     initialScanInProgress = true;
                     // initialScanGeneration counts attaches.
                     initialScanGeneration++;
+                    CopyObservedKeysSnapshot(keysToClear);
                 }
                 // Every observed key is pushed blank before attaching, so the controller shows no
                 // stale values while state is rebuilt.
-                foreach (var key in observedKeys)
+                foreach (var key in keysToClear)
                 {
                     ClearPush(key);
                 }
@@ -700,11 +709,12 @@ namespace CaptureOneMemoryReader
                     Reader.Attach(pid);
                 }
                 // Back-off on repeated attaches. The first attach has no delay, the second sleeps
-                // 100 ms, the third 200 ms, until a successful poll cycle resets the counter to 0.
+                // 100 ms, the third 200 ms, up to 1 s, until a poll cycle that resolves the variant
+                // resets the counter to 0.
                 _retryTime++;
                 if (_retryTime > 1)
                 {
-                    System.Threading.Thread.Sleep((_retryTime - 1) * 100);
+                    System.Threading.Thread.Sleep(Math.Min(_retryTime - 1, 10) * 100);
                     WriteLog("RunAttachProcess: attached retry:" + _retryTime, 1);
                 }
                 WriteLog("RunAttachProcess: attached to pid=" + pid.ToString(), 1);
@@ -1070,7 +1080,10 @@ namespace CaptureOneMemoryReader
         {
             // The sentinel " " differs from any decoded value, so the next real value is reported
             // as a change.
-            lastObservedValues[key] = " ";
+            lock (SyncRoot)
+            {
+                lastObservedValues[key] = " ";
+            }
             PushAdjustResult(key + "= ");
         }
 
@@ -1154,7 +1167,10 @@ namespace CaptureOneMemoryReader
                     {
                         // An unreadable value pushes a blank on every poll cycle, because the
                         // change check below is bypassed.
-                        lastObservedValues[rawKey] = "";
+                        lock (SyncRoot)
+                        {
+                            lastObservedValues[rawKey] = "";
+                        }
                         ClearPush(rawKey);
                         continue;
                     }
