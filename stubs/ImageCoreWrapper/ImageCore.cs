@@ -1,6 +1,6 @@
 // Stand-in for the host editor's managed image engine wrapper, P1.C1.ImageCoreWrapper.dll, with
-// just the members that part 001 calls. The white balance conversion is computed here: the
-// multipliers neutralise the light, so the light is their inverse in linear sRGB; it is taken to
+// just the members that CaptureOneImageCoreBridge calls. The white balance conversion is
+// computed here: the multipliers neutralise the light, so the light is their inverse in linear sRGB; it is taken to
 // CIE XYZ and xy, the temperature follows McCamy's formula, and the tint is the signed distance
 // off the Planckian locus in CIE 1960 uv, times 1000.
 using System;

@@ -3,7 +3,8 @@
  * kernel32.dll.so, which .NET finds for [DllImport("kernel32.dll")] in the program's folder or
  * through LD_LIBRARY_PATH. .NET passes CharSet.Unicode strings as UTF-16 and takes the last error
  * from errno.
- *   Loader (part 001): SetDefaultDllDirectories, AddDllDirectory, LoadLibraryEx (dlopen).
+ *   Loader (CaptureOneImageCoreBridge): SetDefaultDllDirectories, AddDllDirectory, LoadLibraryEx
+ *   (dlopen).
  *   Process memory (the native map reader): OpenProcess, ReadProcessMemory, VirtualQueryEx and
  *   CloseHandle, over /proc/<pid>/mem and /proc/<pid>/maps.
  */

@@ -8,8 +8,8 @@ using Xunit;
 namespace CaptureOne.Tests;
 
 /// <summary>
-/// Part 001 run as a process, as the library's client runs it, on the install folder of the
-/// stand-ins.
+/// CaptureOneImageCoreBridge run as a process, as the library's client runs it, on the install
+/// folder of the stand-ins.
 /// </summary>
 public sealed class BridgeProgramTests : IDisposable
 {

@@ -79,7 +79,7 @@ public sealed class BridgeServiceTests : IClassFixture<HostEditorFixture>
     }
 
     [Fact]
-    public void ConvertsWhiteBalanceThroughPart001()
+    public void ConvertsWhiteBalanceThroughTheBridgeProgram()
     {
         Watch("Temperature", "Tint");
 
@@ -219,7 +219,7 @@ public sealed class BridgeServiceTests : IClassFixture<HostEditorFixture>
     }
 
     [Fact]
-    public void DisposeEndsPart001AndTheWorker()
+    public void DisposeEndsTheBridgeProgramAndTheWorker()
     {
         Watch("Tint");
         host.Send("set WhiteBalance 1,1,1");

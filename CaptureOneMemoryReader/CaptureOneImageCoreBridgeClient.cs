@@ -7,7 +7,8 @@ using System.Text;
 namespace CaptureOneMemoryReader
 {
     /// <summary>
-    /// Converts white balance through part 001's bridge program, which lies beside this library.
+    /// Converts white balance through the CaptureOneImageCoreBridge program, which lies beside this
+    /// library.
     /// One bridge process is kept for the host pid it was started for, with the host's install
     /// folder (the folder of its main module) as its argument.
     /// </summary>
