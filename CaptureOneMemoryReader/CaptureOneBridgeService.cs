@@ -408,9 +408,9 @@ namespace CaptureOneMemoryReader
                     }
                 }
 
-                // _isEmpty is the value the previous poll left behind. While no image is shown,
-                // due readbacks stay queued and are not run.
-                if(!_isEmpty)
+                // noImageShown is the value the previous poll left behind. While no image is
+                // shown, due readbacks stay queued and are not run.
+                if(!noImageShown)
                 {
                     ProcessDueAdjustReadbacks();
                 }
@@ -439,7 +439,7 @@ namespace CaptureOneMemoryReader
                             // every such case the reader is reset and a reattach goes to the front
                             // of the queue. The continue skips notifying, and the queued command
                             // sets commandSignal, so the next WaitOne returns at once.
-                            if(! DetectActiveVariantChanged(out _isEmpty))
+                            if(! DetectActiveVariantChanged(out noImageShown))
                             {
                                 Reader.Reset();
                                 EnqueueCommand(new BridgeCommand(BridgeCommandKind.AttachProcess, pid, 0, "variant 0 changed "), atFront: true);
@@ -448,15 +448,15 @@ namespace CaptureOneMemoryReader
 
                             // A cycle that gets this far counts as a good attach, so the reattach
                             // back-off starts over.
-                            _retryTime = 0;
+                            attachRetryCount = 0;
 
                             // Without observers or a callback the cycle does nothing. When no
                             // image is shown, every observed key is pushed as blank and the change
                             // history is dropped, so values are reported afresh once an image
                             // returns.
-                            if (!ShouldRunPollCycle() || _isEmpty)
+                            if (!ShouldRunPollCycle() || noImageShown)
                             {
-                                if(_isEmpty)
+                                if(noImageShown)
                                 {
                                     var keysToClear = new List<string>();
                                     lock (SyncRoot)
@@ -711,11 +711,11 @@ namespace CaptureOneMemoryReader
                 // Back-off on repeated attaches. The first attach has no delay, the second sleeps
                 // 100 ms, the third 200 ms, up to 1 s, until a poll cycle that resolves the variant
                 // resets the counter to 0.
-                _retryTime++;
-                if (_retryTime > 1)
+                attachRetryCount++;
+                if (attachRetryCount > 1)
                 {
-                    System.Threading.Thread.Sleep(Math.Min(_retryTime - 1, 10) * 100);
-                    WriteLog("RunAttachProcess: attached retry:" + _retryTime, 1);
+                    System.Threading.Thread.Sleep(Math.Min(attachRetryCount - 1, 10) * 100);
+                    WriteLog("RunAttachProcess: attached retry:" + attachRetryCount, 1);
                 }
                 WriteLog("RunAttachProcess: attached to pid=" + pid.ToString(), 1);
             }
@@ -1331,11 +1331,11 @@ namespace CaptureOneMemoryReader
                 // This is true for every role except Master, so only the three non-Master wheels
                 // count a Lightness value. ResolveColorBalanceQuery and
                 // PopulateColorBalanceWheelValues follow the same rule.
-                var isRoleMaster = !string.Equals(role, ColorBalanceMasterRoleName, StringComparison.Ordinal);
+                var hasLightness = !string.Equals(role, ColorBalanceMasterRoleName, StringComparison.Ordinal);
                 if (CachedValues.TryGetValue(prefix + ".IsLive", out var isLive) && string.Equals(isLive, "1", StringComparison.Ordinal))
                 {
                     validCount += 2;
-                    if (isRoleMaster)
+                    if (hasLightness)
                     {
                         validCount += 1;
                     }
@@ -1389,10 +1389,11 @@ namespace CaptureOneMemoryReader
         // ---------------- small utilities ----------------
 
 
-        private static bool DetectActiveVariantChanged(out bool isEmpty)
+        private static bool DetectActiveVariantChanged(out bool noImageShown)
         {
-            // isEmpty is true only when the resolved primary variant address is 0.
-            isEmpty = false;
+            // noImageShown is true only when the resolved primary variant address is 0 or the
+            // variant's file path is empty.
+            noImageShown = false;
             // Without an attached reader the result is false, which makes the poll loop reattach.
             if (Reader.AttachedPid <= 0)
             {
@@ -1415,7 +1416,7 @@ namespace CaptureOneMemoryReader
 
                 if (resolvedVariant.PrimaryVariantAddress == 0)
                 {
-                    isEmpty = true;
+                    noImageShown = true;
                     return true;
                 }
                 var data = Reader.ResolveVariantChain(resolvedVariant.PrimaryVariantAddress);
@@ -1429,7 +1430,7 @@ namespace CaptureOneMemoryReader
                 lastFilePath = data.FilePath ?? string.Empty;
                 WriteLog("new path:" + data.FilePath, 0);
                 // An empty file path means no image is loaded. It pushes a blank for every key in
-                // the last poll's key copy, sets isEmpty and returns true without touching
+                // the last poll's key copy, sets noImageShown and returns true without touching
                 // currentVariantChain. Because lastFilePath is now empty, the next non-empty path
                 // counts as a change.
                 if (data.FilePath == "")
@@ -1438,7 +1439,7 @@ namespace CaptureOneMemoryReader
                     {
                         ClearPush(pollObservedKeysSnapshot[j]);
                     }
-                    isEmpty = true;
+                    noImageShown = true;
                     return true;
                 }
                 // A change is either a new file path or a new native pointer. Example: same
@@ -2664,7 +2665,7 @@ namespace CaptureOneMemoryReader
         {
             var prefix = ColorBalancePrefix + role + "Wheel";
             // True for every role except Master, and only those roles store Lightness.
-            var isRoleMaster = !string.Equals(role, ColorBalanceMasterRoleName, StringComparison.Ordinal);
+            var hasLightness = !string.Equals(role, ColorBalanceMasterRoleName, StringComparison.Ordinal);
             var isLive = wheel?.IsLive ?? false;
             CachedValues[prefix + ".Role"] = role;
             // IsLive is stored as "1" or "0", and colour-balance reads accept only "1".
@@ -2674,7 +2675,7 @@ namespace CaptureOneMemoryReader
             // wheel is never null here because isLive is false whenever wheel is null.
             CachedValues[prefix + ".Hue"] = isLive ? wheel!.Hue.ToString("R", CultureInfo.InvariantCulture) : string.Empty;
             CachedValues[prefix + ".Saturation"] = isLive ? wheel!.Saturation.ToString("R", CultureInfo.InvariantCulture) : string.Empty;
-            CachedValues[prefix + ".Lightness"] = (isRoleMaster && isLive && wheel!.Lightness.HasValue)
+            CachedValues[prefix + ".Lightness"] = (hasLightness && isLive && wheel!.Lightness.HasValue)
                 ? wheel.Lightness.Value.ToString("R", CultureInfo.InvariantCulture)
                 : string.Empty;
         }
@@ -3046,13 +3047,13 @@ namespace CaptureOneMemoryReader
         /// Number of attaches since the last good poll cycle. It sets the back-off delay in
         /// RunAttachProcess.
         /// </summary>
-        private static int _retryTime = 0;
+        private static int attachRetryCount = 0;
 
         /// <summary>
         /// Set by each poll from DetectActiveVariantChanged. It is true while the resolved primary
-        /// variant address is 0.
+        /// variant address is 0 or the variant's file path is empty.
         /// </summary>
-        private static bool _isEmpty = false;
+        private static bool noImageShown = false;
 
         // Log file path for logging
         private static readonly string s_LogDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelreNia Console");
