@@ -141,10 +141,10 @@ namespace CaptureOneMemoryReader
 
         private static readonly IReadOnlyList<string> ExpectedColorBalanceWheelRoles = new[]
         {
-            "Master",
-            "Shadow",
-            "Midtones",
-            "Highlight"
+            ColorBalanceMasterRoleName,
+            ColorBalanceShadowRoleName,
+            ColorBalanceMidtonesRoleName,
+            ColorBalanceHighlightRoleName
     };
 
         private static System.Threading.Thread? workerThread = null;
@@ -725,12 +725,6 @@ namespace CaptureOneMemoryReader
             }
         }
 
-        private static long GetCurrentMilliseconds()
-        {
-            return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
-        }
-        
-
         private static bool ShouldRunPollCycle()
         {
             lock (SyncRoot)
@@ -1149,19 +1143,8 @@ namespace CaptureOneMemoryReader
                         continue;
                     }
 
-                    string? currentValue;
-
                     // Read using pre-acquired reader/snapshot if available
-                    if (router.type == 1)
-                    {
-                        currentValue = ReadSingleValue(router, query, ref sharedSnapshot, ref directReader);
-                    }
-                    else
-                    {
-                        currentValue = ReadSingleValue(router, query, ref sharedSnapshot, ref directReader);
-                    }
-
-                    
+                    var currentValue = ReadSingleValue(router, query, ref sharedSnapshot, ref directReader);
 
                     if (currentValue == null)
                     {
@@ -1451,9 +1434,6 @@ namespace CaptureOneMemoryReader
                 currentVariantChain = data;
 
                 var presenters = Reader.GetCachedPresenterInfos();
-                var nowTick = GetCurrentMilliseconds();
-
-                
                 RebuildCachedValues(presenters, change);
 
                 lastVariantSuccessTick = now;
@@ -1471,29 +1451,24 @@ namespace CaptureOneMemoryReader
         {
             if (!Reader.CachedPropertyRegistry.TryGetValue(query, out var propertyInfo))
             {
-                WriteLog("TryReadModelCoreScalar111111", 0);
+                WriteLog("TryReadModelCoreScalar: not in the property registry: " + query, 0);
                 return null;
             }
 
             // Fast path: if the node address is known and no new scan is needed, do a targeted read.
             if (directReader != null && EffectiveNodeAddresses.TryGetValue(query, out var cachedAddr) && cachedAddr != 0)
             {
-                var fastOk = false;
                 if (directReader.TryReadNodeAt(cachedAddr, out var node, out _))
                 {
                     if ((int)node.Key == propertyInfo.KeyId && node.IsNil == 0)
                     {
-                        fastOk = true;
                         return DecodePropertyValue(propertyInfo, node).DisplayValue;
                     }
                 }
-                if (!fastOk)
+                lock (SyncRoot)
                 {
-                    lock (SyncRoot)
-                    {
-                        EffectiveNodeAddresses.Remove(query); // Force a new scan
-                        lastEffectiveSnapshot = null;
-                    }
+                    EffectiveNodeAddresses.Remove(query); // Force a new scan
+                    lastEffectiveSnapshot = null;
                 }
             }
 
@@ -1502,7 +1477,7 @@ namespace CaptureOneMemoryReader
             // The full snapshot, when read here, also refreshes CachedValues and node addresses.
             if (!snapshot.TryGetNode((uint)propertyInfo.KeyId, out NativeModelCoreNode? scalarNode) || scalarNode == null)
             {
-                WriteLog("TryReadModelCoreScalar11111122222", 0);
+                WriteLog("TryReadModelCoreScalar: no node for " + query, 0);
                 return null;
             }
 
@@ -1974,8 +1949,8 @@ namespace CaptureOneMemoryReader
                     report.AppendLine(string.Format(CultureInfo.InvariantCulture, "=== supplemental native target 0x{0:X} ===", supplementalAddress));
                     try
                     {
-                        var nativeReport2 = nativeReader.DumpMemoryReport(supplementalAddress, propertyNames, watchValues, 512, 96, 4);
-                        report.Append(nativeReport2);
+                        var supplementalReport = nativeReader.DumpMemoryReport(supplementalAddress, propertyNames, watchValues, 512, 96, 4);
+                        report.Append(supplementalReport);
                     }
                     catch (Exception ex)
                     {
@@ -2130,7 +2105,7 @@ namespace CaptureOneMemoryReader
             PopulateWhiteBalanceConvertedValues(snapshot, targetKey);
         }
 
-        private static CaptureOneBridgeService.NativeLayerResolution ResolveNativeLayerResolution(ModelCoreNativeMapReader nativeReader, NativeModelCoreSnapshot rootSnapshot)
+        private static NativeLayerResolution ResolveNativeLayerResolution(ModelCoreNativeMapReader nativeReader, NativeModelCoreSnapshot rootSnapshot)
         {
             if (!IsTopLevelVariantContainer(rootSnapshot))
             {
