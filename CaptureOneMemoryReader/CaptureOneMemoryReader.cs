@@ -441,7 +441,7 @@ namespace CaptureOneMemoryReader
         private const string FilePathFieldName = "m_filePath";
         private const string ProxyPathFieldName = "m_proxyPath";
 
-        private const string PropertySmartLayer =  "P1.ModelCoreWrapper.McSmartLayerProperty";
+        private const string SmartLayerPropertyTypeName =  "P1.ModelCoreWrapper.McSmartLayerProperty";
 
         private const string ColorBalanceToolViewTypeName = "P1.C1.Tools.ColorBalance.ColorBalanceToolView";
         private const string ColorBalanceMasterWheelFieldName = "MasterWheel";
@@ -579,9 +579,9 @@ namespace CaptureOneMemoryReader
 
             ScanManagedObjects(currentHeap);
             
-            foreach (var items in cachedObjects.Values)
+            foreach (var item in cachedObjects.Values)
             {
-                cachedResult.Add(items);
+                cachedResult.Add(item);
             }
 
             // The same list instance is returned on every call and is rebuilt in place. A caller
@@ -1550,10 +1550,9 @@ namespace CaptureOneMemoryReader
                 return false;
             }
 
-            var span = typeName;
             // Matches the exact presenter type or the same class name under any namespace.
-            return string.Equals(span, PrimaryVariantPresenterTypeName, StringComparison.Ordinal)
-                || span.EndsWith(".PrimaryVariantPropertyChangedPresenter", StringComparison.Ordinal);
+            return string.Equals(typeName, PrimaryVariantPresenterTypeName, StringComparison.Ordinal)
+                || typeName.EndsWith(".PrimaryVariantPropertyChangedPresenter", StringComparison.Ordinal);
         }
 
         private static bool IsStringKeyDictionary(string typeName)
@@ -1563,16 +1562,15 @@ namespace CaptureOneMemoryReader
                 return false;
             }
 
-            var span = typeName;
             // A type passes only if it is a generic Dictionary whose name mentions both
             // System.String and the smart-layer property type. The dictionary's entry struct and
             // any array types are excluded. The property check is a substring test, so derived
             // type names that start with the same stem also pass.
-            return span.StartsWith("System.Collections.Generic.Dictionary<", StringComparison.Ordinal)
-                && !span.AsSpan().Contains("+Entry".AsSpan(), StringComparison.Ordinal)
-                && !span.EndsWith("[]", StringComparison.Ordinal)
-                && span.AsSpan().Contains("System.String".AsSpan(), StringComparison.Ordinal)
-                && span.AsSpan().Contains(PropertySmartLayer.AsSpan(), StringComparison.Ordinal);
+            return typeName.StartsWith("System.Collections.Generic.Dictionary<", StringComparison.Ordinal)
+                && !typeName.AsSpan().Contains("+Entry".AsSpan(), StringComparison.Ordinal)
+                && !typeName.EndsWith("[]", StringComparison.Ordinal)
+                && typeName.AsSpan().Contains("System.String".AsSpan(), StringComparison.Ordinal)
+                && typeName.AsSpan().Contains(SmartLayerPropertyTypeName.AsSpan(), StringComparison.Ordinal);
         }
 
         private ClrInstanceField GetPrimaryVariantField(ClrType type)
@@ -1633,7 +1631,7 @@ namespace CaptureOneMemoryReader
                 throw new InvalidOperationException($"Field {fieldName} was not found on {parent.Type?.Name ?? "<unknown>"}.");
             }
 
-            var child = (ClrObject)parent.ReadObjectField(field);
+            var child = parent.ReadObjectField(field);
             if (!child.IsValid || child.IsNull || child.Type == null)
             {
                 throw new InvalidOperationException($"Field {fieldName} on {parent.Type?.Name ?? "<unknown>"} is null or invalid.");
@@ -1816,7 +1814,7 @@ namespace CaptureOneMemoryReader
                         $"Field entries was not found on {dictionaryObject.Type.Name}. Available fields: {string.Join(", ", dictionaryObject.Type.Fields.Select(static field => field.Name))}.");
             }
 
-            var entriesObject = (ClrObject)dictionaryObject.ReadObjectField(entriesField);
+            var entriesObject = dictionaryObject.ReadObjectField(entriesField);
             if (!entriesObject.IsValid || entriesObject.IsNull || !entriesObject.IsArray)
             {
                 return new PropertyRegistryCandidateInfo(
@@ -1845,38 +1843,37 @@ namespace CaptureOneMemoryReader
                     continue;
                 }
 
-                var propertyNameValue = propertyName;
                 var entryValueAsString = TryReadEntryValueAsString(entryValue);
                 // Every string-keyed entry is recorded here, not just the required ones. A key
                 // that appears twice keeps the later value.
-                allEntries[propertyNameValue] = entryValueAsString;
+                allEntries[propertyName] = entryValueAsString;
 
-                if (!RequiredPropertyDefinitions.TryGetValue(propertyNameValue, out var expectedStorageType))
+                if (!RequiredPropertyDefinitions.TryGetValue(propertyName, out var expectedStorageType))
                 {
                     continue;
                 }
 
-                seenRequiredProperties.Add(propertyNameValue);
+                seenRequiredProperties.Add(propertyName);
 
                 // The value is read only for required names. A null value is recorded as a
                 // rejection, not as a missing property.
                 var valueObj = entryValue.ReadObjectField("value");
                 if (!valueObj.IsValid || valueObj.IsNull || valueObj.Type == null)
                 {
-                    rejectedRequiredProperties.Add(propertyNameValue + ": value is null or invalid");
+                    rejectedRequiredProperties.Add(propertyName + ": value is null or invalid");
                     continue;
                 }
 
-                if (!TryParsePropertyDescriptor(propertyNameValue, valueObj.Type.Name, expectedStorageType, out var propertyInfo))
+                if (!TryParsePropertyDescriptor(propertyName, valueObj.Type.Name, expectedStorageType, out var propertyInfo))
                 {
                     rejectedRequiredProperties.Add(string.Format(CultureInfo.InvariantCulture,
                         "{0}: type={1}",
-                        propertyNameValue,
+                        propertyName,
                         valueObj.Type.Name ?? string.Empty));
                     continue;
                 }
 
-                result[propertyNameValue] = propertyInfo;
+                result[propertyName] = propertyInfo;
             }
 
             // Names that were seen but rejected are listed here as missing as well.
@@ -1900,7 +1897,7 @@ namespace CaptureOneMemoryReader
         {
             try
             {
-                var keyObj = (ClrObject)entryValue.ReadObjectField("key");
+                var keyObj = entryValue.ReadObjectField("key");
                 if (!keyObj.IsValid || keyObj.IsNull || keyObj.Type == null)
                 {
                     return null;
@@ -1926,7 +1923,7 @@ namespace CaptureOneMemoryReader
         {
             try
             {
-                var valueObj = (ClrObject)entryValue.ReadObjectField("value");
+                var valueObj = entryValue.ReadObjectField("value");
                 if (!valueObj.IsValid || valueObj.IsNull || valueObj.Type == null)
                 {
                     return "<null>";
